@@ -21,6 +21,7 @@ namespace ExtendReplacer
 		[STAThread]
 		static void Main(string[] args)
 		{
+			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 			WriteHeader();
 
 			// Both file paths are required; with fewer arguments only the usage text is shown.

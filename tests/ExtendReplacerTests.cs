@@ -151,6 +151,20 @@ namespace ExtendReplacer.Tests
 		}
 
 		[Fact]
+		public void SjisOptionsRewriteTargetAsShiftJis()
+		{
+			// Taken from the provider itself, so that only the program registers it.
+			Encoding shiftJis = CodePagesEncodingProvider.Instance.GetEncoding(932);
+			File.WriteAllBytes(PathOf("target.txt"), shiftJis.GetBytes("置換前のテキスト\n"));
+			File.WriteAllBytes(PathOf("define.tsv"), shiftJis.GetBytes("置換前\t置換後\n"));
+
+			string output = Run(PathOf("target.txt"), PathOf("define.tsv"), "-r:sjis", "-D:SJIS");
+
+			Assert.Contains("Done.", output);
+			Assert.Equal(shiftJis.GetBytes("置換後のテキスト\n"), File.ReadAllBytes(PathOf("target.txt")));
+		}
+
+		[Fact]
 		public void PublicClassReplacesFileDirectly()
 		{
 			string target = WriteFile("target.txt", Original);
