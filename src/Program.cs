@@ -14,8 +14,8 @@ namespace ExtendReplacer
 		/// <summary>
 		/// Both encodings stay at the system default unless an -r: or -d: option is given.
 		/// </summary>
-		private static Encoding InnerEncoding = Encoding.Default;
-		private static Encoding InnerEncoding2 = Encoding.Default;
+		private static Encoding InnerReplaceFileEncoding = Encoding.Default;
+		private static Encoding InnerDefineFileEncoding = Encoding.Default;
 
 		//  アプリケーションのメイン エントリ ポイントです。
 		[STAThread]
@@ -35,14 +35,14 @@ namespace ExtendReplacer
 				out InnerReplaceFilePath, 
 				out InnerDefineFilePath, 
 				out InnerIsRevers,
-				out InnerEncoding,
-				out InnerEncoding2);
+				out InnerReplaceFileEncoding,
+				out InnerDefineFileEncoding);
 			
 			if(ErrorCheck())return;
 
 			ExtendReplacer extendReplacer = new ExtendReplacer(InnerReplaceFilePath, InnerDefineFilePath, InnerIsRevers);
-			extendReplacer.ReplaceFileEncoding = InnerEncoding;
-			extendReplacer.DefineFileEncoding = InnerEncoding2;
+			extendReplacer.ReplaceFileEncoding = InnerReplaceFileEncoding;
+			extendReplacer.DefineFileEncoding = InnerDefineFileEncoding;
 
 			extendReplacer.Replace();
 
