@@ -31,7 +31,7 @@ namespace ExtendReplacer
 				return;
 			}
 
-			GetParamatrers(args, 
+			GetParameters(args, 
 				out InnerReplaceFilePath, 
 				out InnerDefineFilePath, 
 				out InnerIsRevers,
@@ -60,7 +60,7 @@ namespace ExtendReplacer
 			Console.WriteLine("");
 		}
 		
-		private static void GetParamatrers(string[] args, 
+		private static void GetParameters(string[] args, 
 			out string replaceFilePath,
 			out string defineFilePath,
 			out bool isRevers,
