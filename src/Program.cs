@@ -225,9 +225,9 @@ namespace ExtendReplacer
 			try
 			{
 				StringBuilder workBuilder = new StringBuilder();
-				StringCollection replaceStringCollection;
-				StringCollection replaceStringCollection2;
-				GetReplaceDefineCollection(out replaceStringCollection, out replaceStringCollection2);
+				StringCollection searchStrings;
+				StringCollection replaceStrings;
+				GetReplaceDefineCollection(out searchStrings, out replaceStrings);
 
 				using(StreamReader reader = new StreamReader(InnerReplaceFilePath, InnerReplaceFileEncoding))
 				{
@@ -238,9 +238,9 @@ namespace ExtendReplacer
 					{
 						// Pairs apply in file order against the running text, so a later pair also
 						// sees the output of earlier pairs.
-						for(int index = 0; index < replaceStringCollection.Count; index++)
+						for(int index = 0; index < searchStrings.Count; index++)
 						{
-							workBuilder.Replace(replaceStringCollection[index], replaceStringCollection2[index]);
+							workBuilder.Replace(searchStrings[index], replaceStrings[index]);
 						}
 					}
 					else
@@ -248,9 +248,9 @@ namespace ExtendReplacer
 						// Walking from the last pair to the first matters when one pair's output
 						// is another pair's input; with the columns already swapped, this retraces
 						// a forward run step by step.
-						for(int index = replaceStringCollection.Count - 1; index >= 0; index--)
+						for(int index = searchStrings.Count - 1; index >= 0; index--)
 						{
-							workBuilder.Replace(replaceStringCollection[index], replaceStringCollection2[index]);
+							workBuilder.Replace(searchStrings[index], replaceStrings[index]);
 						}
 					}
 				}
