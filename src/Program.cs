@@ -286,10 +286,10 @@ namespace ExtendReplacer
 						// Empty lines and lines starting with '#' are skipped as comments.
 						if(line.Length > 0 && line[0] != '#') 
 						{
-							string[] separator = line.Split('\t');
+							string[] columns = line.Split('\t');
 							// Only the first two tab-separated fields are used; a line with no tab
 							// is skipped, and any fields after the second are ignored.
-							if(separator.Length >= 2)
+							if(columns.Length >= 2)
 							{
 								// In reverse mode the columns are swapped here, and Replace also
 								// walks the list backwards, so the pairs undo a forward run in the
@@ -300,13 +300,13 @@ namespace ExtendReplacer
 									// backslashes, the word, then two backslashes; it is turned
 									// into a tab, CR or LF here, so a column may hold characters
 									// that a tab-split line cannot carry directly.
-									searchStrings.Add(separator[0].Replace("\\\\TAB\\\\", "\t").Replace("\\\\CR\\\\", "\r").Replace("\\\\LF\\\\", "\n"));
-									replaceStrings.Add(separator[1].Replace("\\\\TAB\\\\", "\t").Replace("\\\\CR\\\\", "\r").Replace("\\\\LF\\\\", "\n"));
+									searchStrings.Add(columns[0].Replace("\\\\TAB\\\\", "\t").Replace("\\\\CR\\\\", "\r").Replace("\\\\LF\\\\", "\n"));
+									replaceStrings.Add(columns[1].Replace("\\\\TAB\\\\", "\t").Replace("\\\\CR\\\\", "\r").Replace("\\\\LF\\\\", "\n"));
 								}
 								else
 								{
-									searchStrings.Add(separator[1].Replace("\\\\TAB\\\\", "\t").Replace("\\\\CR\\\\", "\r").Replace("\\\\LF\\\\", "\n"));
-									replaceStrings.Add(separator[0].Replace("\\\\TAB\\\\", "\t").Replace("\\\\CR\\\\", "\r").Replace("\\\\LF\\\\", "\n"));
+									searchStrings.Add(columns[1].Replace("\\\\TAB\\\\", "\t").Replace("\\\\CR\\\\", "\r").Replace("\\\\LF\\\\", "\n"));
+									replaceStrings.Add(columns[0].Replace("\\\\TAB\\\\", "\t").Replace("\\\\CR\\\\", "\r").Replace("\\\\LF\\\\", "\n"));
 								}
 							}
 						}
