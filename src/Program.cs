@@ -117,8 +117,6 @@ namespace ExtendReplacer
 		
 		private static bool ErrorCheck()
 		{
-			bool isError = false;
-
 			if(File.Exists(InnerReplaceFilePath) == false)
 			{
 				Console.WriteLine("");
@@ -135,7 +133,7 @@ namespace ExtendReplacer
 				return true;
 			}
 
-			return isError;
+			return false;
 		}
 		
 		private static void WriteHeader()
